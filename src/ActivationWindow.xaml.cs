@@ -50,6 +50,7 @@ namespace RenmeRex
                 _serialNumber = Environment.MachineName;
                 _serialForDisplay = _serialNumber;
             }
+            TxtSerial.Text = "Σειριακός αριθμός: " + _serialForDisplay;
             GenerateValidCode(_serialForDisplay);
         }
 
@@ -103,8 +104,7 @@ namespace RenmeRex
                 ShowStatus("✅ Επιτυχής ενεργοποίηση!", Colors.Green);
                 System.Threading.Thread.Sleep(1000);
 
-                ActivationCompleted?.Invoke();
-                Dispatcher.BeginInvoke(new Action(() => Close()));
+                OpenMainApp();
             }
             else
                 ShowStatus("❌ Μη έγκυρος κωδικός.", Colors.Red);
