@@ -79,8 +79,8 @@ ORDER BY p.RemoteOrder DESC, p.mydate DESC, p.timologioar DESC";
             // Auto-refresh every 30 seconds
             _autoRefreshTimer = new DispatcherTimer();
             _autoRefreshTimer.Interval = TimeSpan.FromSeconds(AutoRefreshSeconds);
-            // Each tick reloads from the database; when the path does not exist LoadData shows a
-            // warning box, which then repeats every 30 seconds.
+            // Each tick reloads from the database; LoadData pauses the timer while it shows a
+            // warning or error box, so boxes do not stack every 30 seconds.
             _autoRefreshTimer.Tick += (s, args) => LoadData();
             _autoRefreshTimer.Start();
 
@@ -139,7 +139,7 @@ ORDER BY p.RemoteOrder DESC, p.mydate DESC, p.timologioar DESC";
             var dlg = new Microsoft.Win32.OpenFileDialog
             {
                 Title = "Επιλογή βάσης Belledex",
-                Filter = "Access Database (*.mdb;*.accdb;*.sdf)|*.mdb;*.accdb;*.sdf|Όλα τα αρχεία (*.*)|*.*",
+                Filter = "Access Database (*.mdb;*.sdf)|*.mdb;*.sdf|Όλα τα αρχεία (*.*)|*.*",
                 CheckFileExists = true
             };
             if (System.IO.File.Exists(txtDbPath.Text))
@@ -184,7 +184,9 @@ ORDER BY p.RemoteOrder DESC, p.mydate DESC, p.timologioar DESC";
             string dbPath = txtDbPath.Text.Trim();
             if (!System.IO.File.Exists(dbPath))
             {
+                _autoRefreshTimer?.Stop();
                 MessageBox.Show("Δεν βρέθηκε το αρχείο της βάσης:\n" + dbPath, "Σφάλμα", MessageBoxButton.OK, MessageBoxImage.Warning);
+                _autoRefreshTimer?.Start();
                 return;
             }
 
@@ -239,7 +241,9 @@ ORDER BY p.RemoteOrder DESC, p.mydate DESC, p.timologioar DESC";
             }
             catch (Exception ex)
             {
+                _autoRefreshTimer?.Stop();
                 MessageBox.Show("Σφάλμα κατά τη φόρτωση:\n\n" + ex.Message, "Σφάλμα", MessageBoxButton.OK, MessageBoxImage.Error);
+                _autoRefreshTimer?.Start();
                 lblStatus.Text = "Σφάλμα";
             }
             finally
