@@ -26,7 +26,7 @@ namespace RenmeRex
         private const double FontMin = 10.0;
         private const double FontMax = 28.0;
 
-        // \"θόρυβος\" — ηχητικά σήματα για το scanner
+        // "θόρυβος" — ηχητικά σήματα για το scanner
         private static void BeepSuccess() => Task.Run(() => { Console.Beep(1400, 120); });
         private static void BeepPartial() => Task.Run(() => { Console.Beep(900, 100); });
         private static void BeepError()   => Task.Run(() => { Console.Beep(350, 250); Console.Beep(250, 300); });
