@@ -224,7 +224,7 @@ ORDER BY p.RemoteOrder DESC, p.mydate DESC, p.timologioar DESC";
                     object chk = dr["IsChecked"];
                     // Only a real boolean true counts as checked; DBNull or any non-bool value is
                     // counted as open.
-                    if (chk != DBNull.Value && chk != null && chk is bool && (bool)chk)
+                    if (chk is bool isChecked && isChecked)
                         continue;
                     anekplirotes++;
                 }
@@ -333,10 +333,7 @@ ORDER BY p.RemoteOrder DESC, p.mydate DESC, p.timologioar DESC";
 
         private void dgSales_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
-            var sel = dgSales.SelectedItem;
-            if (sel == null) return;
-
-            DataRowView row = sel as DataRowView;
+            DataRowView row = dgSales.SelectedItem as DataRowView;
             if (row == null) return;
 
             object idObj = row["ID"];
@@ -346,12 +343,12 @@ ORDER BY p.RemoteOrder DESC, p.mydate DESC, p.timologioar DESC";
 
             // Maps DBNull to an empty string so the dialog's header text never shows placeholder
             // values.
-            string F(string col) => row[col] == DBNull.Value ? "" : row[col].ToString();
+            string ColumnText(string col) => row[col] == DBNull.Value ? "" : row[col].ToString();
 
-            string dateStr = "";
+            string dateStr;
             var dateVal = row["Ημερομηνία"];
-            if (dateVal is DateTime) dateStr = ((DateTime)dateVal).ToString("dd/MM/yyyy");
-            else dateStr = F("Ημερομηνία");
+            if (dateVal is DateTime date) dateStr = date.ToString("dd/MM/yyyy");
+            else dateStr = ColumnText("Ημερομηνία");
 
             // The timer is paused while the items dialog is open so a refresh cannot replace the
             // grid's rows underneath the selected order; it restarts after the dialog closes.
@@ -359,10 +356,10 @@ ORDER BY p.RemoteOrder DESC, p.mydate DESC, p.timologioar DESC";
             var items = new ItemsWindow(
                 Convert.ToInt32(idObj),
                 GetConnectionString(),
-                F("Πελάτης"),
-                F("Τύπος") + "  Αρ. " + F("Αρ"),
+                ColumnText("Πελάτης"),
+                ColumnText("Τύπος") + "  Αρ. " + ColumnText("Αρ"),
                 dateStr,
-                F("RemoteOrder")
+                ColumnText("RemoteOrder")
             );
             items.Owner = this;
             // Reloads only when the dialog returns true, so closing it without confirming leaves
